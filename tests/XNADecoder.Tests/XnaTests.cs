@@ -93,7 +93,8 @@ namespace XNADecoder.Tests
             foreach (var (original, edited) in cases)
             {
                 var xnb = Read(original);
-                xnb.texts[0] = Pair(xnb.texts[0].Key, Read(edited).texts[0].Value);
+                var expected = Read(edited).texts;
+                xnb.texts[0] = Pair(xnb.texts[0].Key, expected[0].Value);
                 MemoryStream written = new MemoryStream();
                 XNA.Compress(new BinaryWriter(written), xnb);
                 byte[] file = written.ToArray();
@@ -101,7 +102,7 @@ namespace XNADecoder.Tests
                 Assert.Equal(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0x81 }, file.Take(6));
                 Assert.Equal(file.Length, BitConverter.ToInt32(file, 6));
                 Assert.Equal(edited.Length - 10, BitConverter.ToInt32(file, 10));
-                Assert.Equal(Read(edited).texts, Read(file).texts);
+                Assert.Equal(expected, Read(file).texts);
             }
         }
 
@@ -130,8 +131,7 @@ namespace XNADecoder.Tests
         [Fact]
         public void RejectsWhatIsNoTextXnb()
         {
-            byte[] text = StringXnb(("Robin", "Hey"));
-            byte[] notXnb = (byte[])text.Clone();
+            byte[] notXnb = StringXnb(("Robin", "Hey"));
             notXnb[0] = (byte)'P';
             byte[] negativeSize = { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0x80, 14, 0, 0, 0, 0xFF, 0xFF, 0xFF, 0xFF };
 
