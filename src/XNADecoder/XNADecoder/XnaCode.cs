@@ -200,18 +200,18 @@ namespace XnbDecoder
 
         public static int consume7BitEncodedNumber(BinaryReader br)
         {
-            int num1 = 0;
-            int num2 = 0;
-            int num3 = 0;
+            int number = 0;
+            int shift = 0;
+            int current = 0;
             do
             {
                 // 1바이트씩 읽어서 하위 7비트를 자리에 맞게 더함
-                num3 = (int)br.ReadByte();
-                num1 += (num3 & (int)sbyte.MaxValue) << num2;
-                num2 += 7;
+                current = br.ReadByte();
+                number += (current & 127) << shift;
+                shift += 7;
             }
-            while ((num3 & 128) > 0);
-            return num1;
+            while ((current & 128) > 0);
+            return number;
         }
 
         public static void write7BitEncodedNumber(BinaryWriter bw, int number)
@@ -225,7 +225,7 @@ namespace XnbDecoder
                 number >>= 7;
                 if (number > 0)
                 {
-                    outNum = (byte)((int)outNum | 128);
+                    outNum = (byte)(outNum | 128);
                 }
                 bw.Write(outNum);
             }
@@ -281,7 +281,7 @@ namespace XnbDecoder
 
                 // 타입 리더 개수(byte)
                 byte typeReaderCount = br.ReadByte();
-                for (int idx = 0; idx < (int)typeReaderCount; ++idx)
+                for (int idx = 0; idx < typeReaderCount; ++idx)
                 {
                     // 타입 리더 이름 길이(7비트 인코딩하여 크기(대략 int) 표시)를 KVP<string, readerVersionInt>로
                     int length = consume7BitEncodedNumber(br);
@@ -378,8 +378,8 @@ namespace XnbDecoder
                 public TextStruct(BinaryReader br)
                 {
                     key = br.ReadByte();
-                    int num = consume7BitEncodedNumber(br);
-                    text = new string(Encoding.UTF8.GetChars(br.ReadBytes(num)));
+                    int length = consume7BitEncodedNumber(br);
+                    text = new string(Encoding.UTF8.GetChars(br.ReadBytes(length)));
                 }
             }
         }
