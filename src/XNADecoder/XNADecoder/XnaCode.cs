@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using XnbDecoder;
 
 namespace XnbDecoder
 {
@@ -187,7 +186,7 @@ namespace XnbDecoder
             if (isCompressed > 0)
             {
                 // 압축 해제
-                XnbDecoder.xcompress.Decompress(rawData, ref decompressedData);
+                xcompress.Decompress(rawData, ref decompressedData);
             }
             else
             {
