@@ -32,7 +32,7 @@ namespace XnbDecoder
         [DllImport("xcompress32.dll")]
         static extern int XMemCreateCompressionContext(XMEMCODEC_TYPE CodecType, ref XMEMCODEC_PARAMETERS_LZX pCodecParams, int Flags, ref IntPtr pContext);
         [DllImport("xcompress32.dll")]
-        static extern int XMemCompress(Int32 Context, byte[] pDestination, ref Int32 pDestSize, byte[] pSource, Int32 pSrcSize);
+        static extern int XMemCompress(Int32 Context, byte[] pDestination, ref Int32 pDestSize, byte[] pSource, Int32 SrcSize);
         [DllImport("xcompress32.dll")]
         static extern void XMemDestroyCompressionContext(Int32 Context);
 
@@ -51,7 +51,7 @@ namespace XnbDecoder
             XMemDestroyDecompressionContext(pContext);
         }
 
-        public static byte[] Decompress(byte[] data, int decompressedSizeRef)
+        public static byte[] Decompress(byte[] data, int decompressedSize)
         {
             XMEMCODEC_PARAMETERS_LZX codecParams;
             codecParams.Flags = 0;
@@ -61,9 +61,9 @@ namespace XnbDecoder
             IntPtr pContext = IntPtr.Zero;
             XMemCreateDecompressionContext(XMEMCODEC_TYPE.XMEMCODEC_LZX, ref codecParams, 0, ref pContext);
 
-            byte[] decompressedBuffer = new byte[decompressedSizeRef];
+            byte[] decompressedBuffer = new byte[decompressedSize];
 
-            XMemDecompress(pContext, decompressedBuffer, ref decompressedSizeRef, data, data.Length);
+            XMemDecompress(pContext, decompressedBuffer, ref decompressedSize, data, data.Length);
 
             XMemDestroyDecompressionContext(pContext);
 
@@ -77,13 +77,13 @@ namespace XnbDecoder
             codecParams.WindowSize = 1 << 16;
             codecParams.CompressionPartitionSize = 1 << 18;
 
-            IntPtr returnValue = IntPtr.Zero;
-            XMemCreateCompressionContext(XMEMCODEC_TYPE.XMEMCODEC_LZX, ref codecParams, 0, ref returnValue);
+            IntPtr pContext = IntPtr.Zero;
+            XMemCreateCompressionContext(XMEMCODEC_TYPE.XMEMCODEC_LZX, ref codecParams, 0, ref pContext);
 
             int currentSize = data.Length * 2;
             byte[] buffer = new byte[currentSize];
-            XMemCompress(returnValue.ToInt32(), buffer, ref currentSize, data, data.Length);
-            XMemDestroyCompressionContext(returnValue.ToInt32());
+            XMemCompress(pContext.ToInt32(), buffer, ref currentSize, data, data.Length);
+            XMemDestroyCompressionContext(pContext.ToInt32());
 
             byte[] ret = new byte[currentSize];
             Array.Copy(buffer, ret, currentSize);
